@@ -113,9 +113,17 @@ namespace ucar.nc2
         internal long vsize;
         internal long begin;
 
-        private bool IsRecord
+        internal bool IsRecord
         {
             get { return shape.Length > 0 && shape[0].unlimited; }
+        }
+
+        /// <summary>
+        /// The length of the first dimension; a scalar is one row.
+        /// </summary>
+        private int Rows
+        {
+            get { return shape.Length == 0 ? 1 : shape[0].length; }
         }
 
         /// <summary>
@@ -136,12 +144,12 @@ namespace ucar.nc2
 
         public long getSize()
         {
-            return shape.Length == 0 ? 1 : shape[0].length * RowLength;
+            return Rows * RowLength;
         }
 
         public Array read()
         {
-            return read(new[] { 0 }, new[] { shape.Length == 0 ? 1 : shape[0].length });
+            return read(new[] { 0 }, new[] { Rows });
         }
 
         /// <summary>
@@ -150,8 +158,7 @@ namespace ucar.nc2
         /// </summary>
         public Array read(int[] origin, int[] shape)
         {
-            var rows = this.shape.Length == 0 ? 1 : this.shape[0].length;
-            if (origin[0] < 0 || shape[0] < 0 || origin[0] + shape[0] > rows)
+            if (origin[0] < 0 || shape[0] < 0 || origin[0] + shape[0] > Rows)
             {
                 throw new IndexOutOfRangeException("The section lies outside the variable.");
             }
@@ -385,7 +392,7 @@ namespace ucar.nc2
                 var variable = new Variable { file = this, shape = shape, type = ReadInt(), vsize = ReadInt() };
                 variable.begin = version == 1 ? ReadInt() : ((long)ReadInt() << 32) | (uint)ReadInt();
                 variables[name] = variable;
-                if (shape.Length > 0 && shape[0].unlimited)
+                if (variable.IsRecord)
                 {
                     recordVariables.Add(variable);
                 }
