@@ -29,7 +29,15 @@ namespace NetCdfMSDataReader
         public NetCdfDataReader(FileInfo path)
         {
             fileName = path;
-            OpenFile();
+            try
+            {
+                OpenFile();
+            }
+            catch
+            {
+                CloseFile();
+                throw;
+            }
         }
 
         /// <summary>
@@ -75,6 +83,10 @@ namespace NetCdfMSDataReader
                 CheckVariableValues();
 
                 scanTimes = ReadDoubleArray("scan_acquisition_time");
+                if (scanTimes.Length < numberOfScans)
+                {
+                    throw new InvalidOperationException("The file is incorrectly formatted.");
+                }
             }
             catch (IOException ex) { throw new InvalidOperationException("The file is incorrectly formatted.", ex); }
             catch (UnauthorizedAccessException ex) { throw new InvalidOperationException("The file is incorrectly formatted.", ex); }

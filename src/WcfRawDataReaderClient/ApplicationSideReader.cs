@@ -107,8 +107,8 @@ namespace WcfRawDataReaderClient
         }
 
         /// <summary>
-        /// Communication failures on close are swallowed, so Dispose does not throw when the remote
-        /// process has already gone.
+        /// Communication failures on close are swallowed and the channel is aborted, so Dispose does
+        /// not throw when the remote process has already gone.
         /// </summary>
         public void Dispose()
         {
@@ -121,6 +121,7 @@ namespace WcfRawDataReaderClient
                 catch (CommunicationException)
                 {
                     // The app side crashed?
+                    reader.Abort();
                 }
             }
         }

@@ -53,9 +53,13 @@ namespace WcfRawDataReaderClient
             var listening = server.StandardOutput.ReadLineAsync();
             if (!listening.Wait(StartTimeout) || listening.Result != address)
             {
-                if (!server.HasExited)
+                try
                 {
                     server.Kill();
+                }
+                catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException)
+                {
+                    // It has already ended.
                 }
                 return null;
             }

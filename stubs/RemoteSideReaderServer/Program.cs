@@ -44,7 +44,6 @@ namespace RemoteSideReaderServer
             Console.WriteLine(args[0]);
 
             Console.In.ReadToEnd();
-            host.Abort();
             return 0;
         }
 

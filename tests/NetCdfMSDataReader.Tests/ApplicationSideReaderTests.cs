@@ -86,11 +86,12 @@ namespace NetCdfMSDataReader.Tests
         }
 
         [Fact]
-        public void APathThatIsNotAServerFailsToStart()
+        public void APathThatIsNotAServerOrAFileTheServerCannotReadFailsToStart()
         {
             var path = NetCdfFiles.Make(NetCdfFiles.Run);
 
             Assert.Throws<RemoteServerFaileToStartException>(() => new ApplicationSideReader(path, new byte[0], new FileInfo(path)));
+            Assert.Throws<RemoteServerFaileToStartException>(() => new ApplicationSideReader(Path.GetTempFileName(), new byte[0], Server));
         }
     }
 }

@@ -66,6 +66,7 @@ namespace NetCdfMSDataReader.Tests
             }
 
             Assert.Throws<InvalidOperationException>(() => new NetCdfReaderApi().CreateReader(path, new byte[0]));
+            new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]
