@@ -134,12 +134,12 @@ namespace NetCdfMSDataReader
         /// </summary>
         private int GetDimension(string dimensionName)
         {
-            var scanDimension = file.ncfile.getDimensions().get(dimensionName);
-            if (scanDimension == null)
+            var dimension = file.ncfile.getDimensions().get(dimensionName);
+            if (dimension == null)
             {
                 throw new InvalidOperationException("The file is incorrectly formatted.");
             }
-            return scanDimension.length;
+            return dimension.length;
         }
 
         private void CloseFile()
@@ -159,14 +159,14 @@ namespace NetCdfMSDataReader
             return massEnd > massStart;
         }
         
-        private Variable GetVariableId(string variableName)
+        private Variable GetVariable(string variableName)
         {
-            var variableId = file.findVariable(variableName);
-            if (variableId == null)
+            var variable = file.findVariable(variableName);
+            if (variable == null)
             {
                 throw new InvalidOperationException("The file is incorrectly formatted.");
             }
-            return variableId;
+            return variable;
         }
 
         /// <summary>
@@ -183,9 +183,9 @@ namespace NetCdfMSDataReader
             return attribute;
         }
 
-        private static int GetVariableLength(MultiArray variableId)
+        private static int GetVariableLength(MultiArray variable)
         {
-            return (int)variableId.getSize();
+            return (int)variable.getSize();
         }
 
         /// <summary>
@@ -196,15 +196,15 @@ namespace NetCdfMSDataReader
         {
             try
             {
-                var variableId = GetVariableId(variableName);
-                var ngrds = GetVariableLength(variableId);
-                ucar.ma2.Array valList = variableId.read();
-                var valListIterator = valList.getIndexIterator();
-                var result = new double[ngrds];
+                var variable = GetVariable(variableName);
+                var variableLength = GetVariableLength(variable);
+                ucar.ma2.Array values = variable.read();
+                var valuesIterator = values.getIndexIterator();
+                var result = new double[variableLength];
 
                 for (int i = 0; i < result.Length; i++)
                 {
-                    result[i] = valListIterator.getDoubleNext();
+                    result[i] = valuesIterator.getDoubleNext();
                 }
 
                 return result;
@@ -222,9 +222,9 @@ namespace NetCdfMSDataReader
             {
                 var result = new float[count];
 
-                var variableId = GetVariableId(variableName);
+                var variable = GetVariable(variableName);
 
-                var source = variableId.read(new[] {start}, new[] {count});
+                var source = variable.read(new[] {start}, new[] {count});
                 var sourceIterator = source.getIndexIterator();
 
                 for (int i = 0; i < result.Length; i++)
@@ -240,8 +240,8 @@ namespace NetCdfMSDataReader
 
         private void ReadScanBounds()
         {
-            var scanIndexId = GetVariableId("scan_index");
-            scanBounds = new NetCdfVariableScanBounds(scanIndexId, numberOfPoints);
+            var scanIndex = GetVariable("scan_index");
+            scanBounds = new NetCdfVariableScanBounds(scanIndex, numberOfPoints);
         }
 
         /// <summary>
@@ -269,8 +269,8 @@ namespace NetCdfMSDataReader
         /// </summary>
         private void CheckVariableLengths()
         {
-            int massVarLength = GetVariableLength(GetVariableId("mass_values"));
-            int varIntensLength = GetVariableLength(GetVariableId("intensity_values"));
+            int massVarLength = GetVariableLength(GetVariable("mass_values"));
+            int varIntensLength = GetVariableLength(GetVariable("intensity_values"));
 
             if (massVarLength != varIntensLength
                 || massVarLength != numberOfPoints)
