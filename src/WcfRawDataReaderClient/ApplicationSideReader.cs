@@ -148,8 +148,7 @@ namespace WcfRawDataReaderClient
             {
                 try
                 {
-                    var sd = reader.Current();
-                    return ImportExportHelper.FormatForOutput(sd);
+                    return ImportExportHelper.FormatForOutput(reader.Current());
                 }
                 catch (CommunicationException ex)
                 {
